@@ -23,7 +23,14 @@ namespace startapp
 
             string pathRoot = System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
             string pathStart = pathRoot.Substring(0, pathRoot.Length - System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].Name.Length);
-            System.Diagnostics.Process.Start(pathStart + args[0], "start");
+            try
+            {
+                System.Diagnostics.Process.Start(pathStart + args[0], "start");
+            }
+            catch (Exception e)
+            {
+                showError(e.Message);
+            }
         }
 
         private static void updateVersion() 
@@ -37,6 +44,8 @@ namespace startapp
             Hashtable versionServerTable;
             Hashtable versionTable;
             IDictionaryEnumerator enumeratorVersionItem;
+            Version versionService;
+            Version versionLocal;
 
             string pathRoot = System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
             string pathStart = pathRoot.Substring(0, pathRoot.Length - System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].Name.Length);
@@ -63,7 +72,7 @@ namespace startapp
             versionServerTable = readConfigFile(pathStart + "version_server.ini");
             versionTable = readConfigFile(pathStart + "version.ini");
 
-            if (versionTable == null)
+            if (versionServerTable == null || versionTable == null)
             { 
                 return;
             }
@@ -96,7 +105,10 @@ namespace startapp
                     itemVersionLocal = "";
                 }
 
-                if (itemVersionService.CompareTo(itemVersionLocal) > 0)
+                //两个版本号都可解析时按版本号比较（1.10 新于 1.9），否则按字符串比较
+                if (Version.TryParse(itemVersionService, out versionService) && Version.TryParse(itemVersionLocal, out versionLocal)
+                    ? versionService.CompareTo(versionLocal) > 0
+                    : itemVersionService.CompareTo(itemVersionLocal) > 0)
                 {
                     if (!downloadFile(urlDownload + itemKey, pathStart + itemKey))
                     {
@@ -193,22 +205,23 @@ namespace startapp
                 HttpWebResponse res = (HttpWebResponse)req.GetResponse();
                 long totalBytes = res.ContentLength;
 
-                Stream st = res.GetResponseStream();
-                Stream so = new FileStream(localPath, FileMode.Create);
-
-                long totalDownloadedByte = 0;
-                byte[] by = new byte[1024];
-                int osize = st.Read(by, 0, (int)by.Length);
-                while (osize > 0)
+                using (Stream st = res.GetResponseStream())
+                using (Stream so = new FileStream(localPath, FileMode.Create))
                 {
-                    totalDownloadedByte = osize + totalDownloadedByte;
-                    Application.DoEvents();
-                    so.Write(by, 0, osize);
-                    osize = st.Read(by, 0, (int)by.Length);
-                }
+                    long totalDownloadedByte = 0;
+                    byte[] by = new byte[1024];
+                    int osize = st.Read(by, 0, (int)by.Length);
+                    while (osize > 0)
+                    {
+                        totalDownloadedByte = osize + totalDownloadedByte;
+                        Application.DoEvents();
+                        so.Write(by, 0, osize);
+                        osize = st.Read(by, 0, (int)by.Length);
+                    }
 
-                so.Close();
-                st.Close();
+                    so.Close();
+                    st.Close();
+                }
             }
             catch (Exception e)
             {

@@ -60,15 +60,16 @@ fetched() { grep -q "GET /$1 " "$work/server.log"; }
 
 # 更新并启动
 layout update
-printf 'a.txt=1.0\nb.txt=2.0\n' > "$app/version.ini"
+printf 'a.txt=1.0\nb.txt=2.0\nd.txt=1.9\n' > "$app/version.ini"
 echo old-a > "$app/a.txt"; echo old-b > "$app/b.txt"
-printf 'url_download=%s/\nstart_exe=prog.sh\na.txt=1.1\nb.txt=2.0\nc.txt=1.0\n../x.txt=1.0\n' "$url" > "$work/site/version_server.ini"
-for f in a.txt b.txt c.txt x.txt url_download start_exe; do echo "new-$f" > "$work/site/$f"; done
+printf 'url_download=%s/\nstart_exe=prog.sh\na.txt=1.1\nb.txt=2.0\nc.txt=1.0\nd.txt=1.10\n../x.txt=1.0\n' "$url" > "$work/site/version_server.ini"
+for f in a.txt b.txt c.txt d.txt x.txt url_download start_exe; do echo "new-$f" > "$work/site/$f"; done
 run prog.sh
 check "update: no message box" [ $boxes = 0 ]
 check "update: newer a.txt replaced" grep -qx new-a.txt "$app/a.txt"
 check "update: equal b.txt kept and not fetched" eval 'grep -qx old-b "$app/b.txt" && ! fetched b.txt'
 check "update: c.txt only on the server fetched" grep -qx new-c.txt "$app/c.txt"
+check "update: d.txt 1.10 is newer than 1.9 and fetched" grep -qx new-d.txt "$app/d.txt"
 check "update: ../x.txt not written" eval '[ ! -e "$work/x.txt" ] && ! fetched x.txt'
 check "update: url_download and start_exe not fetched" eval '! fetched url_download && ! fetched start_exe'
 check "update: version.ini equals version_server.ini" cmp -s "$app/version.ini" "$work/site/version_server.ini"
@@ -79,6 +80,9 @@ layout noargument
 run
 check "no argument: one message box" [ $boxes = 1 ]
 check "no argument: nothing starts" [ ! -e "$app/ran" ]
+layout noprogram
+run missing.sh
+check "program missing: a message box" [ $boxes = 1 ]
 
 # 配置错误
 layout noconfig
@@ -100,6 +104,10 @@ layout missingfile
 printf 'url_download=%s/\nmissing.txt=1.0\n' "$url" > "$work/site/version_server.ini"
 run prog.sh
 check "file missing on the server: a message box, version.ini not replaced, program starts" eval '[ $boxes -ge 1 ] && [ ! -s "$app/version.ini" ] && ranWithStart'
+layout repeatedkey
+printf 'url_download=%s/\na.txt=1.0\na.txt=1.1\n' "$url" > "$work/site/version_server.ini"
+run prog.sh
+check "version_server.ini with a repeated key: a message box, version.ini not replaced, program starts" eval '[ $boxes = 1 ] && [ ! -s "$app/version.ini" ] && ranWithStart'
 
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
